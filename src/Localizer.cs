@@ -147,7 +147,7 @@ namespace Syvonex.Setup
             A("tagline", "和 AI，\n一起做音乐。", "Make music\nwith AI.", "AI와 함께\n음악을 만들어요.");
 
             // Welcome.
-            A("wel_title", "欢迎使用 Syvonex", "Welcome to Syvonex", "Melorb에 오신 것을 환영합니다");
+            A("wel_title", "欢迎使用 Syvonex", "Welcome to Syvonex", "Syvonex에 오신 것을 환영합니다");
             A("wel_desc", "免费使用、AI 原生的 Windows 音乐工作站。", "A free, AI-native music workstation for Windows.", "Windows용 무료 음악 작업 도구입니다. AI 에이전트와 함께 작곡하고 믹싱할 수 있습니다.");
             A("chip_free", "免费", "Free", "무료");
             A("wel_start", "开始  →", "Start  →", "시작  →");
@@ -156,12 +156,12 @@ namespace Syvonex.Setup
             // Configure.
             A("opt_folder", "安装位置", "Install location", "설치 위치");
             A("opt_browse", "浏览…", "Browse…", "찾아보기…");
-            A("opt_browse_title", "选择 Syvonex 的安装文件夹", "Choose the folder for Syvonex", "Melorb를 설치할 폴더 선택");
+            A("opt_browse_title", "选择 Syvonex 的安装文件夹", "Choose the folder for Syvonex", "Syvonex를 설치할 폴더 선택");
             // Both update notes put the new version in {1}. Callers can pass the same two
             // arguments whichever note is chosen.
             A("opt_update_note", "已安装 Syvonex {0}，将更新到 {1}。", "Syvonex {0} is installed and will be updated to {1}.", "Syvonex {0}이(가) 설치되어 있으며 {1}(으)로 업데이트합니다.");
             // No registered version came back. The user still needs to know an upgrade will happen.
-            A("opt_update_note_nover", "已安装 Syvonex，将更新到 {1}。", "Syvonex is installed and will be updated to {1}.", "Melorb가 설치되어 있으며 {1}(으)로 업데이트합니다.");
+            A("opt_update_note_nover", "已安装 Syvonex，将更新到 {1}。", "Syvonex is installed and will be updated to {1}.", "Syvonex가 설치되어 있으며 {1}(으)로 업데이트합니다.");
             A("opt_desktop", "创建桌面快捷方式", "Create a desktop shortcut", "바탕 화면 바로 가기 만들기");
             A("opt_license_check", "我已阅读并同意", "I have read and agree to the", "다음 사항을 읽었으며 동의합니다:");
             A("opt_license_link", "许可协议", "licence", "라이선스");
@@ -185,10 +185,10 @@ namespace Syvonex.Setup
             A("done_badge", "准备就绪", "All set", "준비 완료");
             A("done_title", "安装完成", "Syvonex is installed", "설치 완료");
             A("done_title_update", "更新完成", "Syvonex is updated", "업데이트 완료");
-            A("done_desc", "可以从开始菜单打开 Syvonex。", "You can open Syvonex from the Start menu.", "시작 메뉴에서 Melorb를 열 수 있습니다.");
+            A("done_desc", "可以从开始菜单打开 Syvonex。", "You can open Syvonex from the Start menu.", "시작 메뉴에서 Syvonex를 열 수 있습니다.");
             A("done_launch", "启动 Syvonex", "Launch Syvonex", "Syvonex 실행");
             A("done_finish", "完成", "Finish", "마침");
-            A("done_launch_failed", "无法自动启动，请从开始菜单打开 Syvonex。", "Syvonex could not be started. Open it from the Start menu.", "자동으로 실행하지 못했습니다. 시작 메뉴에서 Melorb를 여세요.");
+            A("done_launch_failed", "无法自动启动，请从开始菜单打开 Syvonex。", "Syvonex could not be started. Open it from the Start menu.", "자동으로 실행하지 못했습니다. 시작 메뉴에서 Syvonex를 여세요.");
             A("done_no_wv2", "还需要 Microsoft Edge WebView2 运行时（Windows 11 自带），请从 Microsoft 安装。", "Syvonex also needs the Microsoft Edge WebView2 Runtime (built into Windows 11). Install it from Microsoft.", "Microsoft Edge WebView2 런타임도 필요합니다(Windows 11에는 기본 포함). Microsoft에서 설치하세요.");
 
             // Dialogue actions.
@@ -199,7 +199,7 @@ namespace Syvonex.Setup
             A("btn_exit", "退出", "Exit", "종료");
 
             // "Syvonex is running".
-            A("run_title", "Syvonex 正在运行", "Syvonex is running", "Melorb가 실행 중입니다");
+            A("run_title", "Syvonex 正在运行", "Syvonex is running", "Syvonex가 실행 중입니다");
             A("run_desc", "先关闭 Syvonex（包括托盘里的），再重试。", "Close Syvonex first, including the tray icon, then retry.", "먼저 Syvonex(트레이 포함)를 닫고 다시 시도하세요.");
 
             // Folder errors.
