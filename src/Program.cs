@@ -92,7 +92,7 @@ namespace Syvonex.Setup
                 string argument = args[i];
                 if (argument == "--preview" && i + 1 < args.Length) preview = args[++i];
                 else if (argument == "--preview-state" && i + 1 < args.Length) state = args[++i].ToLowerInvariant();
-                else if (argument == "--scale" && i + 1 < args.Length) scale = double.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (argument == "--scale" && i + 1 < args.Length && double.TryParse(args[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out scale)) i++;
                 else if (argument == "--lang" && i + 1 < args.Length) langOption = args[++i];
                 else if (argument == "--ui-preview") uiPreview = true;
                 else if (argument == "--inspect-package") inspectPackage = true;

@@ -626,6 +626,7 @@ namespace Syvonex.Setup
                 {
                     var a = new DoubleAnimation(-110, 440, TimeSpan.FromSeconds(1.6));
                     a.RepeatBehavior = RepeatBehavior.Forever;
+                    sweep.Opacity = 1;
                     sweepMove.BeginAnimation(TranslateTransform.XProperty, a);
                 }
                 else
