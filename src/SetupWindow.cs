@@ -167,18 +167,18 @@ namespace Syvonex.Setup
                 }
             };
 
-            Button(("LangButton")).Click += delegate { Localizer.Next(); Localize(); };
-            Button(("WindowMin")).Click += delegate { WindowState = WindowState.Minimized; };
-            Button(("WindowClose")).Click += delegate { Close(); };
+            Button("LangButton").Click += delegate { Localizer.Next(); Localize(); };
+            Button("WindowMin").Click += delegate { WindowState = WindowState.Minimized; };
+            Button("WindowClose").Click += delegate { Close(); };
 
-            Button(("WelStart")).Click += delegate { Go("options"); };
-            Button(("OptBack")).Click += delegate { Go("welcome"); };
-            Button(("OptInstall")).Click += async delegate { await BeginInstall(); };
-            Button(("BrowseButton")).Click += delegate { Browse(); };
-            Button(("LicenseLink")).Click += delegate { ShowLicense(); };
-            Button(("LicClose")).Click += delegate { HideOverlay();
+            Button("WelStart").Click += delegate { Go("options"); };
+            Button("OptBack").Click += delegate { Go("welcome"); };
+            Button("OptInstall").Click += async delegate { await BeginInstall(); };
+            Button("BrowseButton").Click += delegate { Browse(); };
+            Button("LicenseLink").Click += delegate { ShowLicense(); };
+            Button("LicClose").Click += delegate { HideOverlay();
                 Find<CheckBox>("LicenseCheck").Focus(); };
-            Button(("DoneFinish")).Click += delegate { Finish(); };
+            Button("DoneFinish").Click += delegate { Finish(); };
             Find<CheckBox>("LicenseCheck").Click += delegate { UpdateInstallEnabled(); };
 
             PreviewKeyDown += delegate(object s, KeyEventArgs e)
@@ -199,8 +199,8 @@ namespace Syvonex.Setup
             foreach (string bn in buttonNames) AttachFeedback(Button(bn));
 
             Find<TextBlock>("LicText").Text = LoadText(asm, "Syvonex.Setup.LICENSE.txt");
-            Button(("MsgPrimary")).Click += delegate { MessagePrimary(); };
-            Button(("MsgSecondary")).Click += delegate { MessageSecondary(); };
+            Button("MsgPrimary").Click += delegate { MessagePrimary(); };
+            Button("MsgSecondary").Click += delegate { MessageSecondary(); };
 
             Localize();
             Go("welcome");
@@ -306,8 +306,8 @@ namespace Syvonex.Setup
                 new FontFamily(Localizer.BodyFonts[Localizer.Lang]));
 
             Find<TextBlock>("LangCode").Text = Localizer.Code.ToUpperInvariant();
-            Button(("LangButton")).ToolTip = Localizer.F("tip_lang", Localizer.NativeNames[Localizer.Lang]);
-            Button(("WindowMin")).ToolTip = Localizer.T("tip_min");
+            Button("LangButton").ToolTip = Localizer.F("tip_lang", Localizer.NativeNames[Localizer.Lang]);
+            Button("WindowMin").ToolTip = Localizer.T("tip_min");
             UpdateCloseTip();
 
             Find<TextBlock>("PillText").Text = Localizer.T("pill");
@@ -317,17 +317,17 @@ namespace Syvonex.Setup
             Find<TextBlock>("WelDesc").Text = Localizer.Wrap(Localizer.T("wel_desc"));
             Find<TextBlock>("ChipFree").Text = Localizer.T("chip_free");
             Find<TextBlock>("ChipVersion").Text = Localizer.F("chip_version", Version());
-            Button(("WelStart")).Content = Localizer.T("wel_start");
+            Button("WelStart").Content = Localizer.T("wel_start");
 
             Find<TextBlock>("OptFolderLabel").Text = Localizer.T("opt_folder");
-            Button(("BrowseButton")).Content = Localizer.T("opt_browse");
+            Button("BrowseButton").Content = Localizer.T("opt_browse");
             Find<CheckBox>("DesktopCheck").Content = Localizer.T("opt_desktop");
             Find<CheckBox>("LicenseCheck").Content = Localizer.T("opt_license_check");
             var linkText = new TextBlock { Text = Localizer.T("opt_license_link"),
                 TextDecorations = TextDecorations.Underline };
-            Button(("LicenseLink")).Content = linkText;
-            Button(("OptBack")).Content = Localizer.T("opt_back");
-            Button(("OptInstall")).Content = IsUpdate ? Localizer.T("opt_update") : Localizer.T("opt_install");
+            Button("LicenseLink").Content = linkText;
+            Button("OptBack").Content = Localizer.T("opt_back");
+            Button("OptInstall").Content = IsUpdate ? Localizer.T("opt_update") : Localizer.T("opt_install");
 
             if (IsUpdate)
             {
@@ -338,10 +338,10 @@ namespace Syvonex.Setup
             }
             Find<TextBox>("PathBox").IsReadOnly = IsUpdate;
             Find<Grid>("UpdateNote").Visibility = IsUpdate ? Visibility.Visible : Visibility.Collapsed;
-            Button(("BrowseButton")).Visibility = IsUpdate ? Visibility.Collapsed : Visibility.Visible;
+            Button("BrowseButton").Visibility = IsUpdate ? Visibility.Collapsed : Visibility.Visible;
 
             Find<TextBlock>("LicTitle").Text = Localizer.T("lic_title");
-            Button(("LicClose")).Content = Localizer.T("lic_close");
+            Button("LicClose").Content = Localizer.T("lic_close");
 
             Find<TextBlock>("InsTitle").Text = IsUpdate ? Localizer.T("ins_title_update") : Localizer.T("ins_title");
             Find<TextBlock>("InsProgressLabel").Text = Localizer.T("ins_progress");
@@ -351,7 +351,7 @@ namespace Syvonex.Setup
             Find<TextBlock>("DoneTitle").Text = IsUpdate ? Localizer.T("done_title_update") : Localizer.T("done_title");
             Find<TextBlock>("DoneDesc").Text = Localizer.Wrap(_launchFailed ? Localizer.T("done_launch_failed") : Localizer.T("done_desc"));
             Find<CheckBox>("LaunchCheck").Content = Localizer.T("done_launch");
-            Button(("DoneFinish")).Content = Localizer.T("done_finish");
+            Button("DoneFinish").Content = Localizer.T("done_finish");
             Find<TextBlock>("Wv2NoteText").Text = Localizer.Wrap(Localizer.T("done_no_wv2"));
             Find<Grid>("Wv2Note").Visibility = !_hasWebView2 && _page == "complete"
                 ? Visibility.Visible : Visibility.Collapsed;
@@ -366,7 +366,7 @@ namespace Syvonex.Setup
 
         private void UpdateCloseTip()
         {
-            Button(("WindowClose")).ToolTip = _installRunning ? Localizer.T("tip_close_busy") : Localizer.T("tip_close");
+            Button("WindowClose").ToolTip = _installRunning ? Localizer.T("tip_close_busy") : Localizer.T("tip_close");
         }
 
         private void Go(string page)
@@ -390,7 +390,7 @@ namespace Syvonex.Setup
 
         private void UpdateInstallEnabled()
         {
-            Button(("OptInstall")).IsEnabled = Find<CheckBox>("LicenseCheck").IsChecked == true && !_installRunning;
+            Button("OptInstall").IsEnabled = Find<CheckBox>("LicenseCheck").IsChecked == true && !_installRunning;
         }
 
         private void SetOrbit(bool on)
@@ -462,21 +462,21 @@ namespace Syvonex.Setup
 
             bool cannot = _msgKind == "running";
             Find<TextBlock>("MsgGlyph").Text = cannot ? "?" : "!";
-            Button(("MsgSecondary")).Visibility = _msgKind == "install" ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            Button("MsgSecondary").Visibility = _msgKind == "install" ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
             if (_msgKind == "folder")
             {
-                Button(("MsgPrimary")).Content = Localizer.T("btn_change_folder");
-                Button(("MsgSecondary")).Content = Localizer.T("btn_back");
+                Button("MsgPrimary").Content = Localizer.T("btn_change_folder");
+                Button("MsgSecondary").Content = Localizer.T("btn_back");
             }
             else if (_msgKind == "running")
             {
-                Button(("MsgPrimary")).Content = Localizer.T("btn_retry");
-                Button(("MsgSecondary")).Content = Localizer.T("btn_back");
+                Button("MsgPrimary").Content = Localizer.T("btn_retry");
+                Button("MsgSecondary").Content = Localizer.T("btn_back");
             }
             else
             {
-                Button(("MsgPrimary")).Content = Localizer.T("btn_back");
+                Button("MsgPrimary").Content = Localizer.T("btn_back");
             }
         }
 
