@@ -77,7 +77,7 @@ namespace Syvonex.Setup
             using (Stream s = asm.GetManifestResourceStream("Syvonex.Setup.SetupWindow.xaml"))
             {
                 if (s == null) throw new InvalidOperationException("embedded UI resource missing");
-                _root = (FrameworkElement)System.Windows.Markup.XamlReader.Load(s);
+                _root = (FrameworkElement)XamlReader.Load(s);
             }
             Content = _root;
 
@@ -146,8 +146,6 @@ namespace Syvonex.Setup
             }
 
             ApplyExisting();
-
-            Image splash = Find<Image>("SplashImage");
 
             Find<TextBox>("PathBox").Text = _existing != null ? _existing.Dir : _defaultDir;
             Find<TextBox>("PathBox").Select(0, 0);
@@ -395,7 +393,7 @@ namespace Syvonex.Setup
 
         private void SetOrbit(bool on)
         {
-            var rot = Find<System.Windows.Media.RotateTransform>("OrbitRotate");
+            var rot = Find<RotateTransform>("OrbitRotate");
             if (on && Motion)
             {
                 var a = new DoubleAnimation(0, 360, TimeSpan.FromSeconds(22));
@@ -462,7 +460,7 @@ namespace Syvonex.Setup
 
             bool cannot = _msgKind == "running";
             Find<TextBlock>("MsgGlyph").Text = cannot ? "?" : "!";
-            Button("MsgSecondary").Visibility = _msgKind == "install" ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            Button("MsgSecondary").Visibility = _msgKind == "install" ? Visibility.Collapsed : Visibility.Visible;
 
             if (_msgKind == "folder")
             {
@@ -512,8 +510,7 @@ namespace Syvonex.Setup
                 dlg.ShowNewFolderButton = true;
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    string p = dlg.SelectedPath;
-                    Find<TextBox>("PathBox").Text = p;
+                    Find<TextBox>("PathBox").Text = dlg.SelectedPath;
                 }
             }
         }
@@ -702,7 +699,7 @@ namespace Syvonex.Setup
             Close();
         }
 
-        private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void OnClosing(object sender, CancelEventArgs e)
         {
             if (_installRunning && !_opt.Preview)
             {
