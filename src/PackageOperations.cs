@@ -361,7 +361,7 @@ namespace Syvonex.Setup {
                     // Created before the core starts; early polls find no log and count nothing.
                     LogTail tail = new LogTail(outcome.LogPath);
                     using (Process proc = Process.Start(psi)) {
-                        int graceful = 0;
+                        int shownPercent = 0;
                         bool exited;
                         do {
                             exited = proc.WaitForExit(120);
@@ -370,9 +370,9 @@ namespace Syvonex.Setup {
                                 // Capped at 99 while the core runs and computed in long. Example:
                                 // 450 of 900 expected files gives 50. An ExpectedFileCount of 0
                                 // shows no file progress.
-                                int pct = (int)Math.Min(99L, (long)tail.Count * 100L / p.ExpectedFileCount);
-                                if (pct < graceful) pct = graceful;   // never move backwards
-                                graceful = pct;
+                                int pct = (int)Math.Min(99L, tail.Count * 100L / p.ExpectedFileCount);
+                                if (pct < shownPercent) pct = shownPercent;   // never move backwards
+                                shownPercent = pct;
                                 emit(pct >= 99 ? "finish" : "files", pct, tail.Count);
                             }
                         } while (!exited);
@@ -441,11 +441,11 @@ namespace Syvonex.Setup {
                     // returns.
                     dir = dir.TrimEnd('\\');
                     if (!Directory.Exists(dir)) return null;
-                    Existing ex = new Existing();
-                    ex.Dir = dir;
+                    Existing found = new Existing();
+                    found.Dir = dir;
                     // Null when the entry records no version.
-                    ex.Version = k.GetValue("DisplayVersion") as string;
-                    return ex;
+                    found.Version = k.GetValue("DisplayVersion") as string;
+                    return found;
                 }
             } catch (Exception) { return null; }
         }

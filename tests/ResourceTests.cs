@@ -26,7 +26,7 @@ namespace Syvonex.Setup.Tests
             string code = File.ReadAllText(SourceFile("SetupWindow.cs"));
             var lookups = Regex.Matches(code, @"Find<(?:\w+\.)*(\w+)>\(""(\w+)""\)").Cast<Match>()
                 .Select(m => new[] { m.Groups[1].Value, m.Groups[2].Value })
-                .Concat(Regex.Matches(code, @"Button\(\(?""(\w+)""\)").Cast<Match>()
+                .Concat(Regex.Matches(code, @"Button\(""(\w+)""\)").Cast<Match>()
                     .Select(m => new[] { "Button", m.Groups[1].Value })).ToList();
             Assert.True(lookups.Count > 50);
             foreach (string[] lookup in lookups)
